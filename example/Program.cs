@@ -34,7 +34,7 @@ internal static class Program
             PieceConfig c = piece.PieceConfig;
             Console.WriteLine($"{piece.PiecePrefab.name}: {Names(c.Name)}; built at {c.CraftingStation}{(c.ExtendStation != null ? ", extends " + c.ExtendStation : "")}; {Requirements(c.Requirements)}");
             var station = piece.PiecePrefab.GetComponent<CraftingStation>();
-            if (station != null && piece.PiecePrefab.name == "piece_mf_comal")
+            if (station != null)
                 Console.WriteLine($"  needs roof: {station.m_craftRequireRoof}, needs fire: {station.m_craftRequireFire}, in-use object: {station.m_inUseObject?.name ?? "none"}");
         }
 

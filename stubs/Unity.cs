@@ -53,7 +53,7 @@ namespace UnityEngine
                 map[c] = cc;
                 components.Add(c);
             }
-            foreach (var child in from.children.ToList()) CloneTree(child.gameObject, map, components).transform.SetParent(to, false);
+            foreach (var child in from.children) CloneTree(child.gameObject, map, components).transform.SetParent(to, false);
             return copy;
         }
 
