@@ -669,11 +669,11 @@ namespace ValheimMexicanFood
 
             // Measures only the stand's own renderers; everything under the displayed item is
             // excluded. Without a measurable stand, nothing is flattened or laid down.
-            bool hasHelper = TryBounds(__instance.transform, visual.transform, out Bounds stand);
+            bool hasStandBounds = TryBounds(__instance.transform, visual.transform, out Bounds stand);
 
             // If the stand itself is flatter than it is wide (lying horizontally), the model is
             // turned so its up axis points to world up, keeping its yaw.
-            bool flatten = hasHelper && stand.size.y < Mathf.Min(stand.size.x, stand.size.z);
+            bool flatten = hasStandBounds && stand.size.y < Mathf.Min(stand.size.x, stand.size.z);
             // The world-space correction is multiplied on the left, so only the tilt changes and
             // the heading is kept.
             if (flatten) t.rotation = Quaternion.FromToRotation(t.up, Vector3.up) * t.rotation;
