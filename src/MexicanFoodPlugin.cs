@@ -318,11 +318,11 @@ namespace ValheimMexicanFood
                 // scale of 2 and the model ends up the same size as when parented to the root.
                 // Axes at or below 0.0001 keep the earlier local scale instead of dividing by near
                 // zero.
-                var parent = new Vector3(a.x / r.x, a.y / r.y, a.z / r.z);
-                if (parent.x > 0.0001f && parent.y > 0.0001f && parent.z > 0.0001f)
-                    inst.transform.localScale = new Vector3(scale / parent.x, scale / parent.y, scale / parent.z);
+                var attachScale = new Vector3(a.x / r.x, a.y / r.y, a.z / r.z);
+                if (attachScale.x > 0.0001f && attachScale.y > 0.0001f && attachScale.z > 0.0001f)
+                    inst.transform.localScale = new Vector3(scale / attachScale.x, scale / attachScale.y, scale / attachScale.z);
 
-                Jotunn.Logger.LogInfo($"[visual] {prefab.name}: escala de attach={parent}");
+                Jotunn.Logger.LogInfo($"[visual] {prefab.name}: escala de attach={attachScale}");
             }
 
             // Item collider: encloses the whole model, in the prefab's local space.
