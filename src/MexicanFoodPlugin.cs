@@ -439,7 +439,6 @@ namespace ValheimMexicanFood
                 station.m_name = "$piece_mf_comal";
                 station.m_craftRequireRoof = false;
                 station.m_craftRequireFire = false;
-                // The existing note says this limits the list to recipes that use this station.
                 station.m_showBasicRecipies = false; // only the recipes that use this station
                 station.m_rangeBuild = 0f;           // doesn't provide a building area
                 // Crafting effects copied from the vanilla cauldron.
